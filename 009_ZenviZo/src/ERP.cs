@@ -85,11 +85,12 @@ namespace ZenviZo
             foreach (dynamic row in table)
             {
                 String rowdata = "";
+                int col = 0;
                 if (flist == null)
                 {
                     foreach (KeyValuePair<string, object> kvp in (IDictionary<String, object>)row)
                     {
-                        if (rowdata != "") rowdata += coldelim;
+                        if (col++ > 0) rowdata += coldelim;
                         var data = kvp.Value == null ? "" : kvp.Value.ToString();
                         // Commas inside values become dots so a comma-delimited line keeps its
                         // column count; Trim lets " ," or ", " count as a comma delimiter too.
@@ -110,7 +111,7 @@ namespace ZenviZo
                 {
                     foreach (var f in flist)
                     {
-                        if (rowdata != "") rowdata += coldelim;
+                        if (col++ > 0) rowdata += coldelim;
                         // A listed field the row lacks still gets its delimiter, leaving an empty
                         // column so column positions match flist.
                         if (((IDictionary<String, object>)row).Keys.Contains(f))
