@@ -13,13 +13,13 @@ namespace AzGetOrders.Tests
     /// Runs the built AgO as a user does, each test with its own XDG_CONFIG_HOME (a fresh
     /// evaluation) against the orders service stand-in.
     /// </summary>
-    public class AgOTests : IDisposable
+    public class AgORunner : IDisposable
     {
         public string Dir = Path.Combine("/tmp", "ago" + Guid.NewGuid().ToString("N"));
         public Service Svc = new Service();
         public AgOEntity Cfg = new AgOEntity();
 
-        public AgOTests()
+        public AgORunner()
         {
             Directory.CreateDirectory(Path.Combine(Dir, "in"));
             Directory.CreateDirectory(Path.Combine(Dir, "cfg"));
@@ -33,7 +33,7 @@ namespace AzGetOrders.Tests
             Cfg.PaymentMapping = Mapping("Order", "AmazonOrderId", "Amount", "Payment_Amount");
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Svc.Dispose();
             Directory.Delete(Dir, true);
@@ -62,6 +62,10 @@ namespace AzGetOrders.Tests
             }
         }
 
+    }
+
+    public class AgOTests : AgORunner
+    {
         string[] Lines(string ext)
         {
             return Directory.GetFiles(Path.Combine(Dir, "in"), "*" + ext).SelectMany(File.ReadAllLines).ToArray();
