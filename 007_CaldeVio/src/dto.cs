@@ -203,7 +203,7 @@ namespace CaldeVio
         // Если st или ln не верные, вернётся пустая строка
         // Длина может быть не указанна, тогда берётся длина до конца (как в Delphi, Pascal)
         // Индексация с 0
-        public static string SubString(string str, int st, int? ln=null)
+        public static string SubString(this string str, int st, int? ln=null)
         {
             // A null ln passes this test, because a lifted comparison with null is false. It then
             // means "to the end of the string".

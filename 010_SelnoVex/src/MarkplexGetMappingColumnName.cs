@@ -5,21 +5,21 @@ using System.Windows.Controls;
 
 namespace SelnoVex
 { 
-    public class SolrovexGetMappingColumnName : WPF_UserControlGrid
+    public class MarkplexGetMappingColumnName : WPF_UserControlGrid
     {
         #region -- Dependency properties -------------
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value); } }
 
         public static readonly DependencyProperty TextProperty =
-            DependencyProperty.Register("Text", typeof(string), typeof(SolrovexGetMappingColumnName),
+            DependencyProperty.Register("Text", typeof(string), typeof(MarkplexGetMappingColumnName),
                 new PropertyMetadata("", (DependencyObject s, DependencyPropertyChangedEventArgs a) =>
                 {
                     // Pushes each new value to the binding source at once, not only when a binding
                     // would update on its own. It then raises the change notification for Text.
-                    var t = (s as SolrovexGetMappingColumnName).GetBindingExpression(TextProperty);
+                    var t = (s as MarkplexGetMappingColumnName).GetBindingExpression(TextProperty);
                     if (t != null)
                         t.UpdateSource();
-                    (s as SolrovexGetMappingColumnName).NotifyPropertyChanged("Text");
+                    (s as MarkplexGetMappingColumnName).NotifyPropertyChanged("Text");
                 }));
 
         #endregion
@@ -33,7 +33,7 @@ namespace SelnoVex
         public DTOButton CMSelect = new DTOButton()
         { Width = 17, VerticalAlignment = VerticalAlignment.Stretch, Content = "...", ToolTip = "Select table column ...", Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 255, 200)) };
 
-        public SolrovexGetMappingColumnName() : base()
+        public MarkplexGetMappingColumnName() : base()
         {
             this.HorizontalAlignment = HorizontalAlignment.Stretch;
             this.VerticalAlignment = VerticalAlignment.Stretch;
@@ -67,22 +67,22 @@ namespace SelnoVex
 
             CMSelect.Click += (s, a) => 
             {
-                var pp = dtowpf.GetParentOfType(this, typeof(SolrovexGetMapping));
+                var pp = dtowpf.GetParentOfType(this, typeof(MarkplexGetMapping));
 
                 // The click does nothing unless the parent mapping form is found, its Table is
                 // visible and GetFieldsList is set.
-                if (pp != null && ((SolrovexGetMapping)pp).Table.Visibility == Visibility.Visible && ((SolrovexGetMapping)pp).GetFieldsList != null)
+                if (pp != null && ((MarkplexGetMapping)pp).Table.Visibility == Visibility.Visible && ((MarkplexGetMapping)pp).GetFieldsList != null)
                 {
                     // With a blank table name, the user is sent to the Table field and no list is
                     // shown.
-                    if (string.IsNullOrWhiteSpace(((SolrovexGetMapping)pp).Table.Text))
+                    if (string.IsNullOrWhiteSpace(((MarkplexGetMapping)pp).Table.Text))
                     {
                         System.Windows.MessageBox.Show("Enter or select a table");
-                        ((SolrovexGetMapping)pp).Table.Focus();
+                        ((MarkplexGetMapping)pp).Table.Focus();
                         return;
                     }
 
-                    var l = ((SolrovexGetMapping)pp).GetFieldsList(((SolrovexGetMapping)pp).Table.Text);
+                    var l = ((MarkplexGetMapping)pp).GetFieldsList(((MarkplexGetMapping)pp).Table.Text);
 
                     // A null or empty column list shows no picker.
                     if (l != null && l.Count > 0)
