@@ -251,7 +251,7 @@ namespace AzGetOrders
             StatusMenuItem.Items.Add(new Separator());
             mnuHelpOnline.Click += (s, a) =>
             {
-                System.Diagnostics.Process.Start("http://www.norvelia.com/Markplex/AzGetOrders");
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://www.norvelia.com/Markplex/AzGetOrders") { UseShellExecute = true });
             };
             StatusMenuItem.Items.Add(mnuHelpOnline);
 
