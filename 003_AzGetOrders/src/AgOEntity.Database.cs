@@ -33,7 +33,7 @@ namespace AzGetOrders
                     string tbl = (t.Item1.Table ?? "").Trim();
                     if (!DMultiSrc.TableExists(cn, tbl))
                         return "Table \"" + tbl + "\" doesn't exist (" + DMultiSrc.ErrorMessage + ")";
-                    DataTable schema = DMultiSrc.Select(cn, "select * from " + tbl + " where 1=2", new DataAccessParameter[0]);
+                    DataTable schema = DMultiSrc.Schema(cn, tbl);
                     foreach (string c in new[] { t.Item1.Key, t.Item1 == HeadersMapping ? key.ColumnName : t.Item1.PKey })
                         if (string.IsNullOrWhiteSpace(c) || !schema.Columns.Contains(c.Trim()))
                             return "Column \"" + c + "\" doesn't exist in table " + tbl;

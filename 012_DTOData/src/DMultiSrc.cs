@@ -48,7 +48,15 @@ namespace DTOMultiSource
 
         public static DataAccessParameter Parm(DbConnection cn, int i, object value)
         {
-            return new DataAccessParameter { ParameterName = Param(cn, i) == "?" ? "p" + i : Param(cn, i), Value = value ?? DBNull.Value };
+            return new DataAccessParameter { ParameterName = (cn is FbConnection ? "@p" : "p") + i, Value = value ?? DBNull.Value };
+        }
+
+        /// <summary>
+        /// The table's columns, with no rows.
+        /// </summary>
+        public static DataTable Schema(DbConnection cn, string table)
+        {
+            return Select(cn, "select * from " + table.Trim() + " where 1=2", new DataAccessParameter[0]);
         }
 
         public static DataTable Select(DbConnection cn, string command, IEnumerable<DataAccessParameter> parameters, string key = "")
