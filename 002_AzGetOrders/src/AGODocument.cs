@@ -61,6 +61,8 @@ namespace AzGetOrders
 
         public override bool Save()
         {
+            // The edit still pending in the focused box goes into AgO first
+            CommitEdit();
             // Validation
             DependencyObject dep = dtowpf.GetParentOfType(this, typeof(DTOWindow));
             if (dep == null)

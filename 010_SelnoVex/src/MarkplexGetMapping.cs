@@ -100,7 +100,7 @@ namespace SelnoVex
             RBGuid.GroupName = guid; RBIdentity.GroupName = guid; RBOType.GroupName = guid;
             // The dialogs are created with NoClose set, so it is cleared before Close.
             // ElementsDialog is dropped so a reloaded panel rebuilds it from the current
-            // DataContext.
+            // DataContext; HelpForm is dropped so the next Help builds a new one.
             this.Unloaded += (s, a) =>
             {
                 if(ElementsDialog != null)
@@ -113,6 +113,7 @@ namespace SelnoVex
                 {
                     HelpForm.NoClose = false;
                     HelpForm.Close();
+                    HelpForm = null;
                 }
             };
             DGrid.AutoGeneratingColumn += DGrid_AutoGeneratingColumn;

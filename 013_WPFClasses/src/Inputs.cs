@@ -86,6 +86,9 @@ namespace WPFClasses
                 txFolder.Text = dlg.FolderName;
                 var be = txFolder.GetBindingExpression(TextBox.TextProperty);
                 if (be != null) be.UpdateSource();
+                // the button has the focus, so the document's own edit watch doesn't see this
+                WPF_Document doc = dtowpf.GetParentOfType(this, typeof(WPF_Document)) as WPF_Document;
+                if (doc != null) doc.SetModified(this);
             };
         }
     }
@@ -203,6 +206,9 @@ namespace WPFClasses
                 ConnString.Text = b.ConnectionString;
                 var be = ConnString.GetBindingExpression(TextBox.TextProperty);
                 if (be != null) be.UpdateSource();
+                // the button has the focus, so the document's own edit watch doesn't see this
+                WPF_Document doc = dtowpf.GetParentOfType(this, typeof(WPF_Document)) as WPF_Document;
+                if (doc != null) doc.SetModified(this);
             };
         }
     }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using CaldeVio;
 
 namespace WPFClasses
@@ -64,6 +65,17 @@ namespace WPFClasses
             UIElement src = a.OriginalSource as UIElement;
             if (made && src != null && src.IsKeyboardFocusWithin && !(src is TabControl) && !(src is DataGrid))
                 SetModified(src);
+        }
+
+        /// <summary>
+        /// A menu is a focus scope of its own, so choosing Save leaves the edited text box focused
+        /// and its text not yet in its source: this sends it there.
+        /// </summary>
+        public void CommitEdit()
+        {
+            TextBox tb = FocusManager.GetFocusedElement(FocusManager.GetFocusScope(this)) as TextBox;
+            var be = tb == null ? null : tb.GetBindingExpression(TextBox.TextProperty);
+            if (be != null) be.UpdateSource();
         }
 
         public virtual void SetModified(object src)
