@@ -57,7 +57,7 @@ namespace WPFClasses
     /// <summary>
     /// A folder: its caption, its text and a button that picks it.
     /// </summary>
-    public class WPFFolderChooser : Grid
+    public class WPFFolderChooser : WPF_UserControlGrid
     {
         public DTOLabel Caption = new DTOLabel { Content = "Folder" };
         public DTOTextBox txFolder = new DTOTextBox { VerticalContentAlignment = VerticalAlignment.Center };
@@ -87,8 +87,7 @@ namespace WPFClasses
                 var be = txFolder.GetBindingExpression(TextBox.TextProperty);
                 if (be != null) be.UpdateSource();
                 // the button has the focus, so the document's own edit watch doesn't see this
-                WPF_Document doc = dtowpf.GetParentOfType(this, typeof(WPF_Document)) as WPF_Document;
-                if (doc != null) doc.SetModified(this);
+                SetModified(this);
             };
         }
     }
@@ -159,7 +158,7 @@ namespace WPFClasses
     /// A database connection: its kind, its connection string and the buttons that test it, list
     /// its databases and browse its tables (through the delegates the window sets).
     /// </summary>
-    public class WPFDataBaseConnection : Grid
+    public class WPFDataBaseConnection : WPF_UserControlGrid
     {
         public WPFDatabaseType DBType = new WPFDatabaseType { Width = 120 };
         public DTOTextBox ConnString = new DTOTextBox { VerticalContentAlignment = VerticalAlignment.Center };
@@ -207,8 +206,7 @@ namespace WPFClasses
                 var be = ConnString.GetBindingExpression(TextBox.TextProperty);
                 if (be != null) be.UpdateSource();
                 // the button has the focus, so the document's own edit watch doesn't see this
-                WPF_Document doc = dtowpf.GetParentOfType(this, typeof(WPF_Document)) as WPF_Document;
-                if (doc != null) doc.SetModified(this);
+                SetModified(this);
             };
         }
     }
