@@ -51,7 +51,13 @@ namespace AzGetOrders
                             + " " + (HeadersMapping.Join ?? "") + where, new[] { DMultiSrc.Parm(cn, 0, order[hkey]) });
                         object orderkey;
                         if (found.Rows.Count == 0)
+                        {
                             orderkey = Insert(cn, tables[0], order, null);
+                            // the identity the database gave the new order
+                            if (HeadersMapping.KeyType == 2)
+                                orderkey = DMultiSrc.Select(cn, "select " + HeadersMapping.Key.Trim() + " from " + HeadersMapping.Table.Trim() + " where " + hkey + " = " + DMultiSrc.Param(cn, 0),
+                                    new[] { DMultiSrc.Parm(cn, 0, order[hkey]) }).Rows[0][0];
+                        }
                         else if (update)
                         {
                             orderkey = found.Rows[0][0];
@@ -93,7 +99,8 @@ namespace AzGetOrders
 
         /// <summary>
         /// Inserts a row, filling its Key by KeyType (1 a new Guid, 2 the database's identity, 3
-        /// the mapped column) and its PKey with the order's key; returns the row's key.
+        /// the mapped column) and its PKey with the order's key; returns the row's key, or null for
+        /// an identity.
         /// </summary>
         static object Insert(DbConnection cn, Tuple<MarkplexGetMappingEntity, IEnumerable<object>, DataTable> t, IDictionary<string, object> row, object orderkey)
         {
@@ -109,11 +116,7 @@ namespace AzGetOrders
             var cols = v.Keys.ToList();
             DMultiSrc.Execute(cn, "insert into " + m.Table.Trim() + " (" + string.Join(", ", cols) + ") values (" + string.Join(", ", cols.Select((c, i) => DMultiSrc.Param(cn, i))) + ")",
                 cols.Select((c, i) => DMultiSrc.Parm(cn, i, v[c])).ToList());
-            if (m.KeyType != 2 || orderkey != null)
-                return v.ContainsKey(k) ? v[k] : null;
-            // the identity the database gave the new order
-            string hkey = m.MappingList.First(c => (c.Expression ?? "").Trim() == "AmazonOrderId").ColumnName.Trim();
-            return DMultiSrc.Select(cn, "select " + k + " from " + m.Table.Trim() + " where " + hkey + " = " + DMultiSrc.Param(cn, 0), new[] { DMultiSrc.Parm(cn, 0, v[hkey]) }).Rows[0][0];
+            return v.ContainsKey(k) ? v[k] : null;
         }
 
         static void Update(DbConnection cn, Tuple<MarkplexGetMappingEntity, IEnumerable<object>, DataTable> t, IDictionary<string, object> row, object key)
