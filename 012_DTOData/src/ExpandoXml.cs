@@ -33,7 +33,7 @@ namespace DTOData
                     string t = (string)v.Attribute("t");
                     Type tp = t == null ? null : Type.GetType(t);
                     object val = v.Value;
-                    if (tp == null && t == null) val = null;
+                    if (t == null) val = null;
                     else if (tp == typeof(DateTime)) val = DateTime.Parse(v.Value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                     else if (tp == typeof(Guid)) val = Guid.Parse(v.Value);
                     else if (tp != null && typeof(IConvertible).IsAssignableFrom(tp)) val = Convert.ChangeType(v.Value, tp, CultureInfo.InvariantCulture);
