@@ -348,6 +348,14 @@ namespace PriteLix
                 }
             }
 
+            // Throttled until the time limit: no response came
+            if (response == null)
+            {
+                Result.ErrorMessage = "Request throttled! No response within 10 minutes.";
+
+                return Result;
+            }
+
             XDocument doc = null;
 
             // Each response is serialised back to XML, so the same element walk can handle every
@@ -623,6 +631,12 @@ namespace PriteLix
                                     
                                 }
                             }
+                        }
+
+                        if (response3 == null)
+                        {
+                            Result.ErrorMessage = "Request throttled! No response within 133 minutes. AmazonOrderId=" + oid;
+                            return Result;
                         }
 
                         XDocument doc2 = XDocument.Load(new StringReader(response3.ToXML()));

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using MarkplexAmazonData;
 using MarkplexData;
 using PriteLix;
@@ -79,6 +81,22 @@ namespace AzGetOrders.Tests
                     Assert.Equal(5, res.Items.Count);
                     // 2 throttled + 2 order pages + 3 orders' items + 1 more item page
                     Assert.Equal(8, s.Server.Requests);
+                }
+
+                // throttled past the time limit of the first call, then of the item calls
+                FieldInfo start = typeof(AmazonDataGet).GetField("startdt", BindingFlags.NonPublic | BindingFlags.Static);
+                using (Service s = new Service(throttle: 1000))
+                {
+                    Thread late = new Thread(() => { while (s.Server.Requests == 0) Thread.Sleep(5); start.SetValue(null, DateTime.Now.AddMinutes(-11)); });
+                    late.Start();
+                    AmazonDataGetOrdersTables res = Get(s.Url, new DateTime(2024, 5, 1), new DateTime(2024, 5, 6), false);
+                    late.Join();
+                    Assert.Equal("Request throttled! No response within 10 minutes.", res.ErrorMessage);
+                }
+                using (Service s = new Service())
+                {
+                    AmazonDataGetOrdersTables res = Get(s.Url, new DateTime(2024, 5, 1), new DateTime(2024, 5, 6), false, (all, done) => start.SetValue(null, DateTime.Now.AddMinutes(-134)));
+                    Assert.Equal("Request throttled! No response within 133 minutes. AmazonOrderId=O1", res.ErrorMessage);
                 }
             }
             finally
