@@ -20,7 +20,7 @@ namespace CaldeVio {
       var tempstm = new MemoryStream();
       var stream = new CryptoStream(tempstm, key, CryptoStreamMode.Write);
       var writer = new StreamWriter(stream);
-      writer.WriteLine(PlainText);
+      writer.Write(PlainText);
       writer.Close();
       stream.Close();
       byte[] result = tempstm.ToArray();
@@ -77,8 +77,8 @@ namespace CaldeVio {
       var tempstm = new MemoryStream(CypherText);
       var stream = new CryptoStream(tempstm, key, CryptoStreamMode.Read);
       if (len == 0) len = CypherText.Length;
-      stream.Read(CypherText,0,len);
-      byte[] PlainText = tempstm.ToArray();
+      byte[] PlainText = new byte[len];
+      Array.Resize(ref PlainText, stream.ReadAtLeast(PlainText, len, false));
       tempstm.Close();
       return PlainText;
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Security.Cryptography;
+using System.Text;
 using CaldeVio;
 using Xunit;
 
@@ -130,11 +131,13 @@ namespace AzGetOrders.Tests
         public void DesRoundTripNeedsTheSameKey()
         {
             byte[] data = DSecurity.Encrypt("secret text", "key12345", "iv");
-            Assert.Equal("secret text" + Environment.NewLine, DSecurity.Decrypt(data, "key12345", "iv"));
+            Assert.Equal("secret text", DSecurity.Decrypt(data, "key12345", "iv"));
             string other;
             try { other = DSecurity.Decrypt(data, "another", "iv"); }
             catch (CryptographicException) { other = null; }
-            Assert.NotEqual("secret text" + Environment.NewLine, other);
+            Assert.NotEqual("secret text", other);
+            byte[] info = Encoding.UTF8.GetBytes("secret bytes");
+            Assert.Equal(info, DSecurity.DecryptB(DSecurity.Encrypt(info, "key12345", "iv"), "key12345", "iv"));
         }
     }
 }
