@@ -195,6 +195,8 @@ namespace AzGetOrders
                 return false;
 
             // File
+            AgOEntity shown = AgO;
+            string shownFile = FileName;
             FileName = "";
             DocumentNameOrPath.Text = "";
 
@@ -223,6 +225,9 @@ namespace AzGetOrders
             catch (Exception e)
             {
                 MessageBox.Show("Couldn't load configuration from file " + SelectedFile + " (" + e.Message + ")");
+                // The document shown stays, so a later save writes it and not an empty one
+                AgO = shown;
+                FileName = DocumentNameOrPath.Text = shownFile;
                 return false;
             }
 

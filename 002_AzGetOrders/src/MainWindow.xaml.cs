@@ -126,8 +126,8 @@ namespace AzGetOrders {
                 object selectedorder;
                 /// <summary>
                 /// When a key is not empty, the items and payments grids are rebuilt for the
-                /// selected header. When a key is empty, the grid stays bound to the full table and
-                /// is only cleared when there is no usable selection.
+                /// selected header, and cleared when there is no usable selection. When a key is
+                /// empty, the grid stays bound to the full table.
                 /// </summary>
                 public object SelectedOrder {
                     get { return selectedorder; }
@@ -135,8 +135,8 @@ namespace AzGetOrders {
                         selectedorder = value;
 
                         if (value==null) {
-                            if (IKey == "") IDG.ItemsSource = null;
-                            if (PKey == "") PDG.ItemsSource = null;
+                            if (IKey != "") IDG.ItemsSource = null;
+                            if (PKey != "") PDG.ItemsSource = null;
                             return;
                         }
                         // Rows are expando objects, so their columns are read through the
@@ -147,8 +147,8 @@ namespace AzGetOrders {
                         // the dependent grids are cleared rather than left showing another order's
                         // rows.
                         if (!t.ContainsKey(OKey)) {
-                            if (IKey == "") IDG.ItemsSource = null;
-                            if (PKey == "") PDG.ItemsSource = null;
+                            if (IKey != "") IDG.ItemsSource = null;
+                            if (PKey != "") PDG.ItemsSource = null;
                             return;
                         }
 
@@ -156,7 +156,7 @@ namespace AzGetOrders {
                         // null key value would throw here.
                         string skey = t[OKey].ToString();
 
-                        if (IKey != "") {
+                        if (IKey != "" && res.Items != null) {
                             ObservableCollection<object> items = new ObservableCollection<object>();
                             foreach (dynamic i in res.Items) {
                                 IDictionary<string, object> id = (IDictionary<string, object>)i;
@@ -167,7 +167,7 @@ namespace AzGetOrders {
                             IDG.ItemsSource = items;
                         }
 
-                        if (PKey != "") {
+                        if (PKey != "" && res.Payment != null) {
                             ObservableCollection<object> pmnts = new ObservableCollection<object>();
                             foreach (dynamic p in res.Payment) {
                                 IDictionary<string, object> pd = (IDictionary<string, object>)p;
@@ -523,11 +523,12 @@ namespace AzGetOrders {
                 // ToString. An empty string means the save reported no message.
                 if (!string.IsNullOrWhiteSpace(resmess)) a.Result = resmess; else a.Result = "";
             };
-            // This handler reads a.Result directly, so an exception thrown in DoWork would surface
-            // here when the result is accessed.
+            // An exception thrown in DoWork arrives as a.Error; a.Result would rethrow it, so it is
+            // read only when there is none.
             bgw.RunWorkerCompleted += (s, a) => {
                 progress.Close();
-                if (!string.IsNullOrWhiteSpace(a.Result.ToString())) System.Windows.MessageBox.Show(a.Result.ToString());
+                if (a.Error != null) System.Windows.MessageBox.Show(a.Error.Message);
+                else if (!string.IsNullOrWhiteSpace(a.Result.ToString())) System.Windows.MessageBox.Show(a.Result.ToString());
             };
             progress.Loaded += (s, a) => {
                 bgw.RunWorkerAsync(res);
