@@ -45,7 +45,7 @@ namespace EvvaRen {
                     da.FillSchema(Tb, SchemaType.Mapped);
                     da.Fill(Tb);
                     Tb.ExtendedProperties.Add("SelectCommand", Command);
-                    // Stored alongside the command; SaveChanges reads only the command.
+                    // Stored alongside the command; SaveChanges runs the select again with them.
                     Tb.ExtendedProperties.Add("SelectParameters", Parameters);
                     if (Key != "") {
                         Tb.PrimaryKey = new DataColumn[] { Tb.Columns[Key] };
@@ -96,6 +96,11 @@ namespace EvvaRen {
             using (OleDbCommand cmm = new OleDbCommand(Table.ExtendedProperties["SelectCommand"].ToString())) {
                 cmm.CommandTimeout = 0;
                 cmm.Connection = cn;
+                // The select's placeholders get the values Select stored, in the shape it stored them.
+                if (Table.ExtendedProperties["SelectParameters"] is Object[][] opars)
+                    foreach (Object[] _Par in opars) cmm.Parameters.AddWithValue((string)_Par[0], _Par[1]);
+                else if (Table.ExtendedProperties["SelectParameters"] is IEnumerable<DataAccessParameter> dpars)
+                    foreach (DataAccessParameter _Par in dpars) cmm.Parameters.AddWithValue(_Par.ParameterName, _CheckParmVal(_Par.Value));
                 using (OleDbDataAdapter da = new OleDbDataAdapter(cmm)) {
                     // The command builder derives insert, update and delete statements from the
                     // select, which requires the result to include a primary key or unique column.
