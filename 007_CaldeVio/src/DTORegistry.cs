@@ -28,13 +28,13 @@ namespace CaldeVio {
       }
       string ComName = ((AssemblyCompanyAttribute)attrs[0]).Company;
       try {
-        RegistryKey SoftwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE");
-        RegistryKey vskey = SoftwareKey.OpenSubKey(ComName);
+        using RegistryKey SoftwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE");
+        using RegistryKey vskey = SoftwareKey.OpenSubKey(ComName);
         if (vskey == null) {
           Message = "Registry section " + ComName + " not found in \"SOFTWARE\" section of registry";
           return "";
         }
-        RegistryKey appkey = vskey.OpenSubKey(AppName);
+        using RegistryKey appkey = vskey.OpenSubKey(AppName);
         if (appkey == null) {
           Message = "Registry section " + AppName + " not found in \"SOFTWARE\\"+AppName+"\" section of registry";
           return "";
@@ -60,7 +60,7 @@ namespace CaldeVio {
       }
       string ComName = ((AssemblyCompanyAttribute)attrs[0]).Company;
       try {
-        RegistryKey SoftwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE",true);
+        using RegistryKey SoftwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE",true);
         RegistryKey vskey = SoftwareKey.OpenSubKey(ComName, true);
         if (vskey == null) {
           vskey = SoftwareKey.CreateSubKey(ComName);
@@ -75,7 +75,8 @@ namespace CaldeVio {
         if (appkey == null) {
           return false;
         }
-        appkey.SetValue(Key, Value);
+        using (vskey) using (appkey)
+          appkey.SetValue(Key, Value);
         return true;
       } catch(Exception e) {
         Message = e.Message;

@@ -84,7 +84,7 @@ namespace SelnoVex
                     // Direct children only: keys starting with "<parent>." whose remainder has no
                     // further dot. Children are only looked up under group entries, so a dotted
                     // key whose parent is not a group never appears.
-                    _readfromclev(trit.Items, Mapping.Where(w => w.Key.StartsWith(it.Key + ".") && !(w.Key.Replace(it.Key + ".", "").Contains("."))), Mapping);
+                    _readfromclev(trit.Items, Mapping.Where(w => w.Key.StartsWith(it.Key + ".") && !(w.Key.Substring(it.Key.Length + 1).Contains("."))), Mapping);
                 }
                        
 

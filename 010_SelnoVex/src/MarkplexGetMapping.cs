@@ -522,12 +522,13 @@ namespace SelnoVex
             // Same underscore naming as in Add, so the inserted name matches a declared variable.
             var Selected = ((MarkprexGetElementTreeItem)ElementsDialog.Elements.Tree.SelectedItem).Key.Replace(".", "_");
             // Inserts at the caret. Any selected text is kept, not replaced.
+            int caret = Expr.Expr.SelectionStart;
             Expr.Expr.Text =
                 Expr.Expr.Text.SubString(0, Expr.Expr.SelectionStart) +
                 Selected +
                 Expr.Expr.Text.SubString(Expr.Expr.SelectionStart);
-            // Moves the caret to just after the inserted name.
-            Expr.Expr.SelectionStart += Selected.Length;
+            // Moves the caret to just after the inserted name (setting Text put it at the start).
+            Expr.Expr.SelectionStart = caret + Selected.Length;
             var be = Expr.Expr.GetBindingExpression(TextBox.TextProperty);
             if (be != null) be.UpdateSource();
             SetModified(this);
@@ -587,11 +588,12 @@ namespace SelnoVex
                 return;
             // Inserts at the caret as in InsertFieldIntoExpression, then moves the caret past the
             // text.
+            int caret = Expr.Expr.SelectionStart;
             Expr.Expr.Text =
                 Expr.Expr.Text.SubString(0, Expr.Expr.SelectionStart) +
                 HelpForm.SelectedMethod +
                 Expr.Expr.Text.SubString(Expr.Expr.SelectionStart);
-            Expr.Expr.SelectionStart += HelpForm.SelectedMethod.Length;
+            Expr.Expr.SelectionStart = caret + HelpForm.SelectedMethod.Length;
             var be = Expr.Expr.GetBindingExpression(TextBox.TextProperty);
             if (be != null) be.UpdateSource();
             SetModified(this);
