@@ -116,7 +116,7 @@ namespace CaldeVio {
       var cypt = new DESCryptoServiceProvider();
       cypt.Key = StrToKey(Password);
       cypt.IV = StrToKey(UID);
-      return Encrypt(UID.PadLeft(20,'!')+Password,(SymmetricAlgorithm)cypt);
+      return Encrypt(UID.PadLeft(20,'!')+Password,cypt);
     }
 
     public static byte[] StrToKey(string Str,int Len) {

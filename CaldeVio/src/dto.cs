@@ -528,11 +528,11 @@ namespace CaldeVio
         //-----------------------------------------------
         public static decimal ToDecimal(object vl)
         {
-            if (vl == null) return (decimal)0;
+            if (vl == null) return 0;
             if (vl is decimal) return (decimal)vl;
             // A boxed decimal? arrives as a plain decimal or as null, both handled above. This
             // check keeps the same result either way.
-            if (vl is decimal?) return dto.NvlDecimal((decimal?)vl, (decimal)0);
+            if (vl is decimal?) return dto.NvlDecimal((decimal?)vl, 0);
             if (vl is Double) return (decimal)((Double)vl);
             if (vl is Double?) return (decimal)dto.NvlDouble((Double?)vl, 0);
             // Strings and other types go through Convert, which uses the current thread culture.
@@ -542,9 +542,9 @@ namespace CaldeVio
 
         public static int ToInt32(object vl)
         {
-            if (vl == null) return (int)0;
+            if (vl == null) return 0;
             if (vl is int) return (int)vl;
-            if (vl is int?) return dto.NvlInt((int?)vl, (int)0);
+            if (vl is int?) return dto.NvlInt((int?)vl, 0);
             // Casting a double to int truncates toward zero: 2.9 gives 2 and -2.9 gives -2.
             if (vl is Double) return (int)((Double)vl);
             if (vl is Double?) return (int)dto.NvlDouble((Double?)vl, 0);
@@ -553,9 +553,9 @@ namespace CaldeVio
 
         public static short ToInt16(object vl)
         {
-            if (vl == null) return (short)0;
+            if (vl == null) return 0;
             if (vl is short) return (short)vl;
-            if (vl is short?) return dto.NvlInt16((short?)vl, (short)0);
+            if (vl is short?) return dto.NvlInt16((short?)vl, 0);
             if (vl is Double) return (short)((Double)vl);
             if (vl is Double?) return (short)dto.NvlDouble((Double?)vl, 0);
             return Convert.ToInt16(vl);
@@ -563,9 +563,9 @@ namespace CaldeVio
 
         public static Int64 ToInt64(object vl)
         {
-            if (vl == null) return (Int64)0;
+            if (vl == null) return 0;
             if (vl is Int64) return (Int64)vl;
-            if (vl is Int64?) return dto.NvlInt64((Int64?)vl, (Int64)0);
+            if (vl is Int64?) return dto.NvlInt64((Int64?)vl, 0);
             if (vl is Double) return (Int64)((Double)vl);
             if (vl is Double?) return (Int64)dto.NvlDouble((Double?)vl, 0);
             return Convert.ToInt64(vl);
@@ -573,19 +573,19 @@ namespace CaldeVio
 
         public static bool ToBool(object vl)
         {
-            if (vl == null) return (bool)false;
+            if (vl == null) return false;
             // Any nonzero number is true. Other values, such as the strings "True" or "False", go
             // to Convert.ToBoolean.
-            if (vl is Int32) return ((Int32)vl != 0 ? true : false);
-            if (vl is Int16) return ((Int16)vl != 0 ? true : false);
-            if (vl is Int64) return ((Int64)vl != 0 ? true : false);
-            if (vl is Double) return ((Double)vl != 0 ? true : false);
-            if (vl is Decimal) return ((Decimal)vl != 0 ? true : false);
-            if (vl is Int32?) return ((Int32?)vl != 0 ? true : false);
-            if (vl is Int16?) return ((Int16?)vl != 0 ? true : false);
-            if (vl is Int64?) return ((Int64?)vl != 0 ? true : false);
-            if (vl is Double?) return ((Double?)vl != 0 ? true : false);
-            if (vl is Decimal?) return ((Decimal?)vl != 0 ? true : false);
+            if (vl is Int32) return (Int32)vl != 0;
+            if (vl is Int16) return (Int16)vl != 0;
+            if (vl is Int64) return (Int64)vl != 0;
+            if (vl is Double) return (Double)vl != 0;
+            if (vl is Decimal) return (Decimal)vl != 0;
+            if (vl is Int32?) return (Int32?)vl != 0;
+            if (vl is Int16?) return (Int16?)vl != 0;
+            if (vl is Int64?) return (Int64?)vl != 0;
+            if (vl is Double?) return (Double?)vl != 0;
+            if (vl is Decimal?) return (Decimal?)vl != 0;
             return Convert.ToBoolean(vl);
         }
     }

@@ -1,6 +1,5 @@
 using System;
 
-#pragma warning disable 0219, 0168
 namespace DOES {
     /// <summary>
     /// DOES field, array or property reference on stack

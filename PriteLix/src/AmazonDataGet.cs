@@ -74,25 +74,25 @@ namespace PriteLix
                     // example, "Name + \";\"" stays with Evaluate, but "x = 1; x" goes to Execute.
                     // A quote toggles the in-string state, so semicolons inside a quoted literal
                     // are ignored.
-                    bool par = true;
-                    bool instr = false;
+                    bool isEval = true;
+                    bool inquote = false;
 
                     for (int i = 0; i < mc.Expression.Length; i++)
                     {
                         if (mc.Expression[i] == '"')
                         {
-                            instr = !instr;
+                            inquote = !inquote;
                         }
-                        else if (mc.Expression[i] == ';' && !instr)
+                        else if (mc.Expression[i] == ';' && !inquote)
                         {
-                            par = false;
+                            isEval = false;
                             break;
                         }
                     }
 
                     object res = null;
 
-                    if (par)
+                    if (isEval)
                     {
                         res = MPData.does.Evaluate(mc.Expression);
                     }
@@ -193,13 +193,13 @@ namespace PriteLix
                                     // A value such as "2014-05-01T10:20:30+00:00" splits into
                                     // three parts and is parsed as "2014-05-01 10:20:30". The
                                     // offset is dropped, and no time-zone conversion is applied.
-                                    string[] overheaddat = sval.ToUpper().Split(new char[] { 'T', '+' });
+                                    string[] dateparts = sval.ToUpper().Split(new char[] { 'T', '+' });
 
-                                    if (overheaddat.Length == 3)
+                                    if (dateparts.Length == 3)
                                     {
                                         // A failed parse leaves DateTime.MinValue. Likewise int
                                         // gives 0, boolean gives false and decimal gives 0.
-                                        DateTime.TryParse(overheaddat[0] + " " + overheaddat[1], out dat);
+                                        DateTime.TryParse(dateparts[0] + " " + dateparts[1], out dat);
                                     }
                                     else
                                     {
@@ -276,8 +276,6 @@ namespace PriteLix
             MarketplaceWebServiceOrdersClient orderClient = new MarketplaceWebServiceOrdersClient(MWCProps.AccessKey, MWCProps.SecretKey,
                 "NorveLia Markplex", "1.0", config);
 
-            int Count = 0;
-
             string nextToken = "";
 
             MarketplaceWebServiceOrders.Model.ListOrdersRequest request = new MarketplaceWebServiceOrders.Model.ListOrdersRequest();
@@ -313,7 +311,6 @@ namespace PriteLix
                 {
                     response = orderClient.ListOrders(request);
                     
-                    Count++;
                     break;
                 }
                 catch (MarketplaceWebServiceOrdersException e1)
@@ -445,8 +442,6 @@ namespace PriteLix
                 try
                 {
                     response2 = orderClient.ListOrdersByNextToken(request2);
-
-                    Count++;
                 }
                 catch (MarketplaceWebServiceOrdersException e1)
                 {
@@ -576,7 +571,6 @@ namespace PriteLix
 
                         MarketplaceWebServiceOrders.Model.ListOrderItemsRequest request3 = new MarketplaceWebServiceOrders.Model.ListOrderItemsRequest();
                         request3.SellerId = MWCProps.MerchantId;
-                        string oid = OrId.Value;
                         request3.AmazonOrderId = AmazonOrderId;
 
                         MarketplaceWebServiceOrders.Model.ListOrderItemsResponse response3 = null;
@@ -588,8 +582,6 @@ namespace PriteLix
                             try
                             {
                                 response3 = orderClient.ListOrderItems(request3);
-
-                                Count++;
 
                                 oci++;
 
@@ -635,7 +627,7 @@ namespace PriteLix
 
                         if (response3 == null)
                         {
-                            Result.ErrorMessage = "Request throttled! No response within 133 minutes. AmazonOrderId=" + oid;
+                            Result.ErrorMessage = "Request throttled! No response within 133 minutes. AmazonOrderId=" + AmazonOrderId;
                             return Result;
                         }
 
@@ -695,7 +687,6 @@ namespace PriteLix
                                 try
                                 {
                                     response4 = orderClient.ListOrderItemsByNextToken(request4);
-                                    Count++;
 
                                     // The progress count is not advanced for these extra pages;
                                     // the callback only repeats the current values.
@@ -741,7 +732,7 @@ namespace PriteLix
 
                                 if (repel3 == null)
                                 {
-                                    Result.ErrorMessage += (Result.ErrorMessage.Trim() == "" ? "" : "\r\n") + "Invalid response format! ListOrderItemsByNextTokenResult element absent. AmazonOrderId="+oid;
+                                    Result.ErrorMessage += (Result.ErrorMessage.Trim() == "" ? "" : "\r\n") + "Invalid response format! ListOrderItemsByNextTokenResult element absent. AmazonOrderId="+AmazonOrderId;
 
                                     return Result;
                                 }
