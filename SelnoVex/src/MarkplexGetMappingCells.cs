@@ -286,8 +286,8 @@ namespace SelnoVex
 							      h.does.Declare(c.Key.Replace(".","_"),c.GetBlank());
 
 						   //  Look for ';' outside of strings (strings could be multiline)
-						   bool x = true;
-						   bool y = false;
+						   bool isEval = true;
+						   bool inquote = false;
 						   // The scan decides how the engine runs the text. A ';' outside double
 						   // quotes means statements and goes to Execute, otherwise it is one
 						   // expression for Evaluate. Each '"' flips the in-string flag, so "a;b"
@@ -295,13 +295,13 @@ namespace SelnoVex
 						   for (int i=0; i < r.Expression.Length; i++)
 						   {
 							   if (r.Expression[i]=='\"')
-							       y = !y;
+							       inquote = !inquote;
 							   else
-							     if (r.Expression[i]==';' && !y) 
-								 	{x=false;break;}
+							     if (r.Expression[i]==';' && !inquote) 
+								 	{isEval=false;break;}
 						   }
 
-						   if (x)  
+						   if (isEval)  
 							h.does.Evaluate(r.Expression);
 						   else
 							h.does.Execute(r.Expression);
