@@ -45,25 +45,25 @@ namespace AzGetOrders
                     string orderid = Convert.ToString(order["s__orderid"]);
                     try
                     {
-                        string where = " where " + HeadersMapping.Table.Trim() + "." + hkey + " = " + DMultiSrc.Param(cn, 0)
+                        string where = " where " + HeadersMapping.Table.Trim() + "." + hkey + " = " + DMultiSrc.Placeholder(cn, 0)
                             + (string.IsNullOrWhiteSpace(HeadersMapping.Where) ? "" : " and (" + HeadersMapping.Where + ")");
                         DataTable found = DMultiSrc.Select(cn, "select " + HeadersMapping.Table.Trim() + "." + HeadersMapping.Key.Trim() + " from " + HeadersMapping.Table.Trim()
-                            + " " + (HeadersMapping.Join ?? "") + where, new[] { DMultiSrc.Parm(cn, 0, order[hkey]) });
+                            + " " + (HeadersMapping.Join ?? "") + where, new[] { DMultiSrc.Parameter(cn, 0, order[hkey]) });
                         object orderkey;
                         if (found.Rows.Count == 0)
                         {
                             orderkey = Insert(cn, tables[0], order, null);
                             // the identity the database gave the new order
                             if (HeadersMapping.KeyType == 2)
-                                orderkey = DMultiSrc.Select(cn, "select " + HeadersMapping.Key.Trim() + " from " + HeadersMapping.Table.Trim() + " where " + hkey + " = " + DMultiSrc.Param(cn, 0),
-                                    new[] { DMultiSrc.Parm(cn, 0, order[hkey]) }).Rows[0][0];
+                                orderkey = DMultiSrc.Select(cn, "select " + HeadersMapping.Key.Trim() + " from " + HeadersMapping.Table.Trim() + " where " + hkey + " = " + DMultiSrc.Placeholder(cn, 0),
+                                    new[] { DMultiSrc.Parameter(cn, 0, order[hkey]) }).Rows[0][0];
                         }
                         else if (update)
                         {
                             orderkey = found.Rows[0][0];
                             Update(cn, tables[0], order, orderkey);
                             foreach (var t in tables.Skip(1))
-                                DMultiSrc.Execute(cn, "delete from " + t.Item1.Table.Trim() + " where " + t.Item1.PKey.Trim() + " = " + DMultiSrc.Param(cn, 0), new[] { DMultiSrc.Parm(cn, 0, orderkey) });
+                                DMultiSrc.Execute(cn, "delete from " + t.Item1.Table.Trim() + " where " + t.Item1.PKey.Trim() + " = " + DMultiSrc.Placeholder(cn, 0), new[] { DMultiSrc.Parameter(cn, 0, orderkey) });
                         }
                         else
                             continue;
@@ -114,8 +114,8 @@ namespace AzGetOrders
             else if (m.KeyType == 2)
                 v.Remove(k);
             var cols = v.Keys.ToList();
-            DMultiSrc.Execute(cn, "insert into " + m.Table.Trim() + " (" + string.Join(", ", cols) + ") values (" + string.Join(", ", cols.Select((c, i) => DMultiSrc.Param(cn, i))) + ")",
-                cols.Select((c, i) => DMultiSrc.Parm(cn, i, v[c])).ToList());
+            DMultiSrc.Execute(cn, "insert into " + m.Table.Trim() + " (" + string.Join(", ", cols) + ") values (" + string.Join(", ", cols.Select((c, i) => DMultiSrc.Placeholder(cn, i))) + ")",
+                cols.Select((c, i) => DMultiSrc.Parameter(cn, i, v[c])).ToList());
             return v.ContainsKey(k) ? v[k] : null;
         }
 
@@ -125,9 +125,9 @@ namespace AzGetOrders
             Dictionary<string, object> v = Values(t, row);
             v.Remove(m.Key.Trim());
             var cols = v.Keys.ToList();
-            DMultiSrc.Execute(cn, "update " + m.Table.Trim() + " set " + string.Join(", ", cols.Select((c, i) => c + " = " + DMultiSrc.Param(cn, i)))
-                + " where " + m.Key.Trim() + " = " + DMultiSrc.Param(cn, cols.Count),
-                cols.Select((c, i) => DMultiSrc.Parm(cn, i, v[c])).Concat(new[] { DMultiSrc.Parm(cn, cols.Count, key) }).ToList());
+            DMultiSrc.Execute(cn, "update " + m.Table.Trim() + " set " + string.Join(", ", cols.Select((c, i) => c + " = " + DMultiSrc.Placeholder(cn, i)))
+                + " where " + m.Key.Trim() + " = " + DMultiSrc.Placeholder(cn, cols.Count),
+                cols.Select((c, i) => DMultiSrc.Parameter(cn, i, v[c])).Concat(new[] { DMultiSrc.Parameter(cn, cols.Count, key) }).ToList());
         }
     }
 }

@@ -41,12 +41,12 @@ namespace DTOMultiSource
         /// <summary>
         /// How the command text names parameter i: OLE DB binds by position.
         /// </summary>
-        public static string Param(DbConnection cn, int i)
+        public static string Placeholder(DbConnection cn, int i)
         {
             return cn is FbConnection ? "@p" + i : "?";
         }
 
-        public static DataAccessParameter Parm(DbConnection cn, int i, object value)
+        public static DataAccessParameter Parameter(DbConnection cn, int i, object value)
         {
             return new DataAccessParameter { ParameterName = (cn is FbConnection ? "@p" : "p") + i, Value = value ?? DBNull.Value };
         }
