@@ -39,8 +39,7 @@ namespace SelnoVex
             this.VerticalAlignment = VerticalAlignment.Stretch;
 
             ColumnDefinitions.Add(new ColumnDefinition());
-            // The width matches the button's Width of 17.
-            ColumnDefinitions.Add(new ColumnDefinition() { Width = new System.Windows.GridLength(17) });
+            ColumnDefinitions.Add(new ColumnDefinition() { Width = new System.Windows.GridLength(CMSelect.Width) });
             Children.Add(Txt);
             Children.Add(CMSelect);
             Grid.SetColumn(CMSelect, 1);

@@ -173,7 +173,7 @@ namespace AzGetOrders.Tests
         public void ConfigurationXmlRoundTrip()
         {
             Cfg.iERPSourceType = 2;
-            Cfg.iERPDataType = 1;
+            Cfg.iERPDataType = (int)DTOMultiSource.DBKind.Firebird;
             Cfg.ERPConnString = "Database=x";
             Cfg.ItemsMapping.KeyType = 2;
             AgOEntity c = new AgOEntity();
